@@ -8,7 +8,6 @@ using System.Web.Script.Serialization;
 using System.Xml;
 using System.Xml.Serialization;
 using Maritz.MMS.Entities.Core;
-using Maritz.MMS.Entities.Participant;
 using Maritz.MMS.Entities.PointsBank;
 using Maritz.MMS.Entities.Performance;
 using Maritz.MMS.Entities.Performance.Interfaces;
