@@ -117,6 +117,9 @@ namespace QUASATOR.Tests
             Assert.Equal("416-555-0199", phone.phoneNumber);
             Assert.Equal(PhoneType.Work, phone.phoneType);
             Assert.Equal("g.hopper@example.org", contact.emailAddress);
+
+            // A surname outside Latin-1 reaches the provider as it was given
+            AssertStatus(ErrorFields.SUCCESS, Call((bank, data) => bank.AccountInfo(data), Member("500600700", "1357"), "Surname=Łukasiewicz").status);
         }
 
         [Fact]

@@ -836,7 +836,7 @@ namespace QUASATOR
 
                 request = (HttpWebRequest)HttpWebRequest.Create(uri);
 
-                var bytes = Encoding.GetEncoding("iso-8859-1").GetBytes(requestBody);
+                var bytes = Encoding.UTF8.GetBytes(requestBody);
                 request.Method = "POST";
                 request.ContentType = "text/xml;charset=\"utf-8\"";
                 request.Accept = "text/xml";
