@@ -598,19 +598,19 @@ namespace QUASATOR
             }
         }
 
-        private ServiceStatus GetMarsStatusFromCYRABEXResponse(object[] pointBalanceFailureResponse)
+        private ServiceStatus GetMarsStatusFromCYRABEXResponse(object[] providerErrors)
         {
             ServiceStatus serviceStatus = null;
             QUASATORProviderObjects.ProfileReadRS.ErrorType[] GetPointsBalanceError = null;
             QUASATORProviderObjects.PurchaseItemRS.ErrorType[] RedeemPointsError = null;
 
-            if (pointBalanceFailureResponse.GetType().GetElementType() == typeof(QUASATORProviderObjects.ProfileReadRS.ErrorType))
+            if (providerErrors.GetType().GetElementType() == typeof(QUASATORProviderObjects.ProfileReadRS.ErrorType))
             {
-                GetPointsBalanceError = pointBalanceFailureResponse.Where(x => x != null).Select(x => (QUASATORProviderObjects.ProfileReadRS.ErrorType)x).ToArray();
+                GetPointsBalanceError = providerErrors.Where(x => x != null).Select(x => (QUASATORProviderObjects.ProfileReadRS.ErrorType)x).ToArray();
             }
-            else if (pointBalanceFailureResponse.GetType().GetElementType() == typeof(QUASATORProviderObjects.PurchaseItemRS.ErrorType))
+            else if (providerErrors.GetType().GetElementType() == typeof(QUASATORProviderObjects.PurchaseItemRS.ErrorType))
             {
-                RedeemPointsError = pointBalanceFailureResponse.Where(x => x != null).Select(x => (QUASATORProviderObjects.PurchaseItemRS.ErrorType)x).ToArray();
+                RedeemPointsError = providerErrors.Where(x => x != null).Select(x => (QUASATORProviderObjects.PurchaseItemRS.ErrorType)x).ToArray();
             }
 
             try
@@ -803,16 +803,16 @@ namespace QUASATOR
         /// <summary>
         /// creates the SOAP body based on CYRABEX standards.
         /// </summary>
-        /// <param name="pointBalanceRequest"></param>
+        /// <param name="request"></param>
         /// <returns>SOAP body</returns>
-        private string CreateSOAPEnvelope(object pointBalanceRequest)
+        private string CreateSOAPEnvelope(object request)
         {
             QUASATOR.Helpers.authentication soapheader = new QUASATOR.Helpers.authentication();
 
             soapheader.userid = ConfigurationManager.AppSettings["UserId"].ToString();
             soapheader.password = AESEncryptionDecryption.DecryptStringFromBytes_Aes(Convert.FromBase64String(ConfigurationManager.AppSettings["Password"].ToString()));
 
-            string SoapEnvelope = BuildSOAPEnvelope(pointBalanceRequest, soapheader);
+            string SoapEnvelope = BuildSOAPEnvelope(request, soapheader);
             return SoapEnvelope;
         }
 
@@ -877,7 +877,7 @@ namespace QUASATOR
         /// Builds the SOAP string including XML
         /// </summary>
         /// <returns>Fully complete SOAP envelope with XML message wrapped inside and the SOAP header/authentication structure</returns>
-        private string BuildSOAPEnvelope(object ihgrequest, QUASATOR.Helpers.authentication soapHeader)
+        private string BuildSOAPEnvelope(object request, QUASATOR.Helpers.authentication soapHeader)
         {
             StringBuilder soapEnvelope = new StringBuilder();
 
@@ -891,7 +891,7 @@ namespace QUASATOR
                 soapEnvelope.Append("</Header>\n");
 
                 soapEnvelope.Append("<Body>\n");
-                soapEnvelope.Append(XmlHelper.ObjectToXml<object>(ihgrequest) + "\n");
+                soapEnvelope.Append(XmlHelper.ObjectToXml<object>(request) + "\n");
                 soapEnvelope.Append("</Body>\n");
 
                 soapEnvelope.Append("</Envelope>");
@@ -1167,11 +1167,11 @@ namespace QUASATOR
                         {
                             Address address = new Address();
 
-                            var addressi = profileInfo.ProfileInfo[0].Profile.Customer.Address;
+                            var addresses = profileInfo.ProfileInfo[0].Profile.Customer.Address;
 
-                            if (addressi[0].AddressLine != null)
+                            if (addresses[0].AddressLine != null)
                             {
-                                var addressLines = addressi[0].AddressLine;
+                                var addressLines = addresses[0].AddressLine;
                                 if (addressLines.Length >= 1)
                                 {
                                     address.addressLine1 = addressLines[0].ToString();
@@ -1187,32 +1187,32 @@ namespace QUASATOR
                                 }
                             }
 
-                            if (!string.IsNullOrWhiteSpace(addressi[0].CityName))
+                            if (!string.IsNullOrWhiteSpace(addresses[0].CityName))
                             {
-                                address.city = addressi[0].CityName;
+                                address.city = addresses[0].CityName;
                             }
 
-                            if (!string.IsNullOrWhiteSpace(addressi[0].PostalCode))
+                            if (!string.IsNullOrWhiteSpace(addresses[0].PostalCode))
                             {
-                                address.postalCode = addressi[0].PostalCode.ToString();
+                                address.postalCode = addresses[0].PostalCode.ToString();
                             }
 
-                            if (addressi[0].StateProv != null && !string.IsNullOrWhiteSpace(addressi[0].StateProv.StateCode))
+                            if (addresses[0].StateProv != null && !string.IsNullOrWhiteSpace(addresses[0].StateProv.StateCode))
                             {
-                                address.stateProvince = addressi[0].StateProv.StateCode.ToString();
+                                address.stateProvince = addresses[0].StateProv.StateCode.ToString();
                             }
 
-                            if (addressi[0].CountryName != null && !string.IsNullOrWhiteSpace(addressi[0].CountryName.Code))
+                            if (addresses[0].CountryName != null && !string.IsNullOrWhiteSpace(addresses[0].CountryName.Code))
                             {
-                                address.countryCode = addressi[0].CountryName.Code.ToString();
+                                address.countryCode = addresses[0].CountryName.Code.ToString();
                             }
-                            if (!string.IsNullOrEmpty(addressi[0].Type))
+                            if (!string.IsNullOrEmpty(addresses[0].Type))
                             {
-                                if (string.Compare(addressi[0].Type, "1") == 0)
+                                if (string.Compare(addresses[0].Type, "1") == 0)
                                     address.addressType = conResidential;
-                                else if (string.Compare(addressi[0].Type, "2") == 0)
+                                else if (string.Compare(addresses[0].Type, "2") == 0)
                                     address.addressType = conBusiness;
-                                else if (string.Compare(addressi[0].Type, "3") == 0)
+                                else if (string.Compare(addresses[0].Type, "3") == 0)
                                     address.addressType = conOther;
                             }
                             accountInfoResponse.participant.contactInformation.contactInformation.addresses.Add(address);
@@ -1263,7 +1263,7 @@ namespace QUASATOR
 
         private QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS InvokeCYRABEXForAccountInfo(QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorAccountInfoRequest, out ServiceStatus serviceCallStatus)
         {
-            QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS quasaTorPointBalanceResponse = null;
+            QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS quasaTorAccountInfoResponse = null;
             serviceCallStatus = new ServiceStatus();
             string soapResponse = string.Empty;
 
@@ -1291,7 +1291,7 @@ namespace QUASATOR
                 if (filteredResponse != null)
                 {
                     var responseSerializer = new XmlSerializer(typeof(QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS));
-                    quasaTorPointBalanceResponse = (QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS)responseSerializer.Deserialize(filteredResponse.CreateReader());
+                    quasaTorAccountInfoResponse = (QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS)responseSerializer.Deserialize(filteredResponse.CreateReader());
                 }
                 else
                 {
@@ -1328,7 +1328,7 @@ namespace QUASATOR
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", this.providerEvent, exp, AppDomain.CurrentDomain.FriendlyName, Severity.Critical);
             }
-            return quasaTorPointBalanceResponse;
+            return quasaTorAccountInfoResponse;
         }
 
         private static string GetLoggingContentFromResponse(string soapResponse)
@@ -1349,12 +1349,12 @@ namespace QUASATOR
 
         private QUASATORProviderObjects.ReadRQ.OTA_ReadRQ BuildAccountInfoRequest(ParticipantIdentity participantIdentity, ApplicationData applicationData)
         {
-            QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorPointBalanceRequest = null;
+            QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorAccountInfoRequest = null;
 
             try
             {
-                quasaTorPointBalanceRequest = new QUASATORProviderObjects.ReadRQ.OTA_ReadRQ();
-                quasaTorPointBalanceRequest.ReadRequests = new QUASATORProviderObjects.ReadRQ.OTA_ReadRQReadRequests();
+                quasaTorAccountInfoRequest = new QUASATORProviderObjects.ReadRQ.OTA_ReadRQ();
+                quasaTorAccountInfoRequest.ReadRequests = new QUASATORProviderObjects.ReadRQ.OTA_ReadRQReadRequests();
 
                 QUASATORProviderObjects.ReadRQ.OTA_ReadRQReadRequestsReadRequest readRequest = new QUASATORProviderObjects.ReadRQ.OTA_ReadRQReadRequestsReadRequest();
                 readRequest.UniqueID = new QUASATORProviderObjects.ReadRQ.UniqueID_Type();
@@ -1383,8 +1383,8 @@ namespace QUASATOR
                     readRequest.Verification.PersonName.Surname = applicationData.GetAttributeValueByCd("Surname");
                 }
 
-                quasaTorPointBalanceRequest.ReadRequests.Items = new object[1];
-                quasaTorPointBalanceRequest.ReadRequests.Items.SetValue(readRequest, 0);
+                quasaTorAccountInfoRequest.ReadRequests.Items = new object[1];
+                quasaTorAccountInfoRequest.ReadRequests.Items.SetValue(readRequest, 0);
 
             }
             catch (Exception)
@@ -1392,7 +1392,7 @@ namespace QUASATOR
                 throw;
             }
 
-            return quasaTorPointBalanceRequest;
+            return quasaTorAccountInfoRequest;
         }
 
         private ServiceStatus ValidateAccountInfoRequest(ParticipantIdentity participantIdentity)
@@ -1735,10 +1735,10 @@ namespace QUASATOR
                         as QUASATORProviderObjects.PurchaseItemRQ.PaymentFormTypeLoyaltyRedemption).MemberNumber =
                         Convert.ToString(searchOptions.participantIdentity.accountIdentifier);
 
-                    List<string> tmpLineItemId;
+                    List<string> lineItemNumbers;
                     if (searchOptions.redemptionDetails.items != null && searchOptions.redemptionDetails.items.Count > 0)
                     {
-                        tmpLineItemId = new List<string>();
+                        lineItemNumbers = new List<string>();
                         using (var enumerator = searchOptions.redemptionDetails.items.GetEnumerator())
                         {
                             while (enumerator.MoveNext())
@@ -1755,17 +1755,17 @@ namespace QUASATOR
 
                                 if (result == 0)
                                 {
-                                    if (tmpLineItemId.Any(vl => vl == item.itemInformation.orderItemLineNumber))
+                                    if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
                                         continue;
-                                    tmpLineItemId.Add(item.itemInformation.orderItemLineNumber);
+                                    lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
                                 }
                                 else
                                 {
                                     if (!item.pricingInformation.billableComponents.Any(bc => bc.componentName == "P_DELSELL"))
                                         continue;
-                                    if (tmpLineItemId.Any(vl => vl == item.itemInformation.orderItemLineNumber))
+                                    if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
                                         continue;
-                                    tmpLineItemId.Add(item.itemInformation.orderItemLineNumber);
+                                    lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
                                 }
 
                                 QUASATORProviderObjects.LineItem lineItem = new QUASATORProviderObjects.LineItem();
@@ -1906,7 +1906,7 @@ namespace QUASATOR
 
         public DemographicsSearchResult Demographics(ParticipantIdentity participantIdentity, ApplicationData appData, Maritz.MMS.Entities.Performance.Interfaces.IEvent iEvent)
         {
-            DemographicsSearchResult pDemographicsSearchResponse = null;
+            DemographicsSearchResult demographicsResponse = null;
 
             ServiceStatus requestValidationStatus;
             QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorDemographicsRequest = null;
@@ -1914,17 +1914,17 @@ namespace QUASATOR
             try
             {
                 this.marsEvent = iEvent;
-                pDemographicsSearchResponse = this.InitializeDemographicsResponse(participantIdentity);
+                demographicsResponse = this.InitializeDemographicsResponse(participantIdentity);
 
                 requestValidationStatus = this.ValidateDemographicsRequest(participantIdentity);
                 if (requestValidationStatus.StatusCode == GetStatusCodeFromErrorMessage(ErrorFields.SUCCESS))
                 {
                     quasaTorDemographicsRequest = this.BuildDemographicsRequest(participantIdentity, appData);
-                    pDemographicsSearchResponse = this.ProcessDemographicsResponse(quasaTorDemographicsRequest);
+                    demographicsResponse = this.ProcessDemographicsResponse(quasaTorDemographicsRequest);
                 }
                 else
                 {
-                    pDemographicsSearchResponse.status = requestValidationStatus;
+                    demographicsResponse.status = requestValidationStatus;
                 }
             }
             catch
@@ -1932,15 +1932,15 @@ namespace QUASATOR
                 throw;
             }
 
-            return pDemographicsSearchResponse;
+            return demographicsResponse;
         }
 
-        private DemographicsSearchResult ProcessDemographicsResponse(QUASATORProviderObjects.ReadRQ.OTA_ReadRQ pParticipantInfoRequest)
+        private DemographicsSearchResult ProcessDemographicsResponse(QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorDemographicsRequest)
         {
             QUASATORProviderObjects.MemberShip memberShip = new QUASATORProviderObjects.MemberShip();
 
             ServiceStatus getDemographicsStatus;
-            var cyrabexDemographicsResponse = InvokeCYRABEXForDemographics(pParticipantInfoRequest, out getDemographicsStatus);
+            var cyrabexDemographicsResponse = InvokeCYRABEXForDemographics(quasaTorDemographicsRequest, out getDemographicsStatus);
             DemographicsSearchResult demographicsResponse = new DemographicsSearchResult();
 
             QUASATORProviderObjects.ProfileReadRS.ProfilesType profileInfo = null;
