@@ -530,8 +530,6 @@ namespace QUASATOR
 
         private void ProcessPointBalanceResponse(QUASATORProviderObjects.ReadRQ.OTA_ReadRQ cyrabexRequest, ref PointBalanceSearchResult pointBalanceResponse)
         {
-            QUASATORProviderObjects.MemberShip memberShip = new QUASATORProviderObjects.MemberShip();
-
             ServiceStatus getPointsBalanceStatus;
             var pointBalanceRawResponse = InvokeCYRABEXForPointBalance(cyrabexRequest, out getPointsBalanceStatus);
 
@@ -812,18 +810,13 @@ namespace QUASATOR
             soapheader.userid = ConfigurationManager.AppSettings["UserId"].ToString();
             soapheader.password = AESEncryptionDecryption.DecryptStringFromBytes_Aes(Convert.FromBase64String(ConfigurationManager.AppSettings["Password"].ToString()));
 
-            string SoapEnvelope = BuildSOAPEnvelope(request, soapheader);
-            return SoapEnvelope;
+            return BuildSOAPEnvelope(request, soapheader);
         }
 
         private string GetCYRABEXResponseFromRequest(object cyrabexRequest, string uri, string requestBody)
         {
             HttpWebRequest request = null;
-            Stream stream = null;
             string sResponse = string.Empty;
-
-            WebResponse response = null;
-            StreamReader stError = null;
 
             int timeout = 0;
 
@@ -849,10 +842,10 @@ namespace QUASATOR
                     postStream.Write(bytes, 0, bytes.Length);
                 }
 
-                using (HttpWebResponse response1 = request.GetResponse() as HttpWebResponse)
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 {
                     //Get response stream into StreamReader
-                    using (StreamReader reader = new StreamReader(response1.GetResponseStream()))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         sResponse = reader.ReadToEnd();
                 }
 
@@ -860,12 +853,6 @@ namespace QUASATOR
             catch (Exception)
             {
                 throw;
-            }
-            finally
-            {
-                if (stream != null) stream.Close();
-                if (stError != null) stError.Close();
-                if (response != null) response.Close();
             }
 
             return sResponse;
@@ -1041,8 +1028,6 @@ namespace QUASATOR
             QUASATORProviderObjects.ProfileReadRS.OTA_ProfileReadRS quasaTorAccountInfoResponse = this.InvokeCYRABEXForAccountInfo(quasaTorAccountInfoRequest, out ServiceCallStatus);
             AccountInfoSearchResult accountInfoResponse = new AccountInfoSearchResult();
 
-            QUASATORProviderObjects.MemberShip memberShip = new QUASATORProviderObjects.MemberShip();
-
             QUASATORProviderObjects.ProfileReadRS.ProfilesType profileInfo = null;
             QUASATORProviderObjects.ProfileReadRS.ErrorsType getAccountInfoFailedResponse = null;
 
@@ -1095,14 +1080,13 @@ namespace QUASATOR
 
                                     if (ConfigurationManager.AppSettings["EmailAddressXPath"] != null)
                                     {
-                                        emailAddressXPath = ConfigurationManager.AppSettings["EmailAddressXPath"].ToString();
+                                        emailAddressXPath = ConfigurationManager.AppSettings["EmailAddressXPath"];
                                     }
-                                    arrEmailXpath = null;
                                     arrEmailXpath = emailAddressXPath.Split('|');
                                     if (arrEmailXpath != null && arrEmailXpath.Length >= 2)
                                     {
-                                        nameSpace = arrEmailXpath[0].ToString();
-                                        emailAddressRawXPath = arrEmailXpath[1].ToString();
+                                        nameSpace = arrEmailXpath[0];
+                                        emailAddressRawXPath = arrEmailXpath[1];
 
                                         XmlReader r = XmlReader.Create(new StringReader(travelProfilesNode.InnerXml));
                                         XmlNameTable nt = r.NameTable;
@@ -1194,17 +1178,17 @@ namespace QUASATOR
 
                             if (!string.IsNullOrWhiteSpace(addresses[0].PostalCode))
                             {
-                                address.postalCode = addresses[0].PostalCode.ToString();
+                                address.postalCode = addresses[0].PostalCode;
                             }
 
                             if (addresses[0].StateProv != null && !string.IsNullOrWhiteSpace(addresses[0].StateProv.StateCode))
                             {
-                                address.stateProvince = addresses[0].StateProv.StateCode.ToString();
+                                address.stateProvince = addresses[0].StateProv.StateCode;
                             }
 
                             if (addresses[0].CountryName != null && !string.IsNullOrWhiteSpace(addresses[0].CountryName.Code))
                             {
-                                address.countryCode = addresses[0].CountryName.Code.ToString();
+                                address.countryCode = addresses[0].CountryName.Code;
                             }
                             if (!string.IsNullOrEmpty(addresses[0].Type))
                             {
@@ -1336,7 +1320,7 @@ namespace QUASATOR
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(soapResponse);
-            XmlNode statusCode = (doc.GetElementsByTagName("success"))[0];
+            XmlNode statusCode = doc.GetElementsByTagName("success")[0];
 
             if (statusCode != null && statusCode.InnerText.ToUpper() != "TRUE")
             {
@@ -1370,7 +1354,7 @@ namespace QUASATOR
 
                 if (participantIdentity != null)
                 {
-                    readRequest.Verification.CustLoyalty[0].MembershipID = Convert.ToString(participantIdentity.accountIdentifier);
+                    readRequest.Verification.CustLoyalty[0].MembershipID = participantIdentity.accountIdentifier;
 
                     readRequest.Verification.TPA_Extensions = new QUASATORProviderObjects.ReadRQ.TPA_ExtensionsType();
                     readRequest.Verification.TPA_Extensions.PCRPin = participantIdentity.accountPassword;
@@ -1733,90 +1717,85 @@ namespace QUASATOR
                         searchOptions.redemptionDetails.redemptionInformation.pointAmount.ToString();
                     (cyrabexRedeemPointsRequest.PaymentInformation.Item
                         as QUASATORProviderObjects.PurchaseItemRQ.PaymentFormTypeLoyaltyRedemption).MemberNumber =
-                        Convert.ToString(searchOptions.participantIdentity.accountIdentifier);
+                        searchOptions.participantIdentity.accountIdentifier;
 
                     List<string> lineItemNumbers;
                     if (searchOptions.redemptionDetails.items != null && searchOptions.redemptionDetails.items.Count > 0)
                     {
                         lineItemNumbers = new List<string>();
-                        using (var enumerator = searchOptions.redemptionDetails.items.GetEnumerator())
+                        foreach (var item in searchOptions.redemptionDetails.items)
                         {
-                            while (enumerator.MoveNext())
+
+                            var result = searchOptions.redemptionDetails.items
+                                  .Where(ita => ita.pricingInformation
+                                  .billableComponents.Any(bc => bc.componentName == "P_DELSELL") && ita.itemInformation.orderItemLineNumber == item.itemInformation.orderItemLineNumber)
+                                  .GroupBy(ita => ita.itemInformation.orderItemLineNumber,
+                                                                                  /*count items*/ (ita) => 1,
+                                                                                  (key, grouped) => new { lineItemCount = grouped.Count() })
+                                  .Select(ol => ol.lineItemCount).FirstOrDefault();
+
+                            if (result == 0)
                             {
-                                var item = enumerator.Current;
+                                if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
+                                    continue;
+                                lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
+                            }
+                            else
+                            {
+                                if (!item.pricingInformation.billableComponents.Any(bc => bc.componentName == "P_DELSELL"))
+                                    continue;
+                                if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
+                                    continue;
+                                lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
+                            }
 
-                                var result = searchOptions.redemptionDetails.items
-                                      .Where(ita => ita.pricingInformation
-                                      .billableComponents.Any(bc => bc.componentName == "P_DELSELL") && ita.itemInformation.orderItemLineNumber == item.itemInformation.orderItemLineNumber)
-                                      .GroupBy(ita => ita.itemInformation.orderItemLineNumber,
-                                                                                      /*count items*/ (ita) => 1,
-                                                                                      (key, grouped) => new { lineItemCount = grouped.Count() })
-                                      .Select(ol => ol.lineItemCount).FirstOrDefault();
+                            QUASATORProviderObjects.LineItem lineItem = new QUASATORProviderObjects.LineItem();
 
-                                if (result == 0)
+                            if (!String.IsNullOrEmpty(item.catalogInformation.catalogItemDescription))
+                            {
+                                if (item.catalogInformation.catalogItemDescription.Length > 59)
                                 {
-                                    if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
-                                        continue;
-                                    lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
+                                    lineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription.Substring(0, 58);
                                 }
                                 else
                                 {
-                                    if (!item.pricingInformation.billableComponents.Any(bc => bc.componentName == "P_DELSELL"))
-                                        continue;
-                                    if (lineItemNumbers.Any(vl => vl == item.itemInformation.orderItemLineNumber))
-                                        continue;
-                                    lineItemNumbers.Add(item.itemInformation.orderItemLineNumber);
+                                    lineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription;
                                 }
-
-                                QUASATORProviderObjects.LineItem lineItem = new QUASATORProviderObjects.LineItem();
-
-                                if (!String.IsNullOrEmpty(item.catalogInformation.catalogItemDescription))
+                                if (item.catalogInformation.catalogItemDescription.Length > 30)
                                 {
-                                    if (item.catalogInformation.catalogItemDescription.Length > 59)
-                                    {
-                                        lineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription.Substring(0, 58);
-                                    }
-                                    else
-                                    {
-                                        lineItem.AwardLongDescription = item.catalogInformation.catalogItemDescription;
-                                    }
-                                    if (item.catalogInformation.catalogItemDescription.Length > 30)
-                                    {
-                                        lineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription.Substring(0, 29);
-                                    }
-                                    else
-                                    {
-                                        lineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription;
-                                    }
+                                    lineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription.Substring(0, 29);
                                 }
-
-                                lineItem.Quantity = Convert.ToInt32(item.itemInformation.quantity);
-                                lineItem.LineItemNumber = item.itemInformation.orderItemLineNumber;
-                                if (item.pricingInformation != null && item.pricingInformation.billableComponents != null && item.pricingInformation.billableComponents.Count > 0)
+                                else
                                 {
-                                    shippingFee = decimal.TryParse(getBillableComponentValue(item.pricingInformation.billableComponents, "P_SHIPSUR"), out shippingFee) ? shippingFee : 0;
-                                    deliveryFee = decimal.TryParse(getBillableComponentValue(item.pricingInformation.billableComponents, "P_DELSELL"), out deliveryFee) ? deliveryFee : 0;
-                                    companyCost = shippingFee + deliveryFee;
-
-                                    if (searchOptions.redemptionDetails.redemptionInformation != null && searchOptions.redemptionDetails.redemptionInformation.redeemParms != null && searchOptions.redemptionDetails.redemptionInformation.redeemParms.Count > 0)
-                                    {
-                                        conversionRate = decimal.TryParse(getAccountParmValue(searchOptions.redemptionDetails.redemptionInformation.redeemParms,
-                                            "conversionRate"), out conversionRate) ? conversionRate : 0;
-                                    }
-                                    lineItem.AwardPointsCost = float.Parse(companyCost.ToString());
-                                    lineItem.CompanyCost = float.Parse((companyCost * conversionRate).ToString());
+                                    lineItem.AwardShortDescription = item.catalogInformation.catalogItemDescription;
                                 }
-
-                                if (applicationData != null)
-                                {
-                                    lineItem.AwardID = applicationData.GetAttributeValueByCd("AwardID");
-                                    lineItem.AwardType = applicationData.GetAttributeValueByCd("AwardType");
-                                    lineItem.CatalogID = applicationData.GetAttributeValueByCd("CatalogID");
-                                }
-
-                                lineItems.Add(lineItem);
                             }
 
+                            lineItem.Quantity = Convert.ToInt32(item.itemInformation.quantity);
+                            lineItem.LineItemNumber = item.itemInformation.orderItemLineNumber;
+                            if (item.pricingInformation != null && item.pricingInformation.billableComponents != null && item.pricingInformation.billableComponents.Count > 0)
+                            {
+                                shippingFee = decimal.TryParse(getBillableComponentValue(item.pricingInformation.billableComponents, "P_SHIPSUR"), out shippingFee) ? shippingFee : 0;
+                                deliveryFee = decimal.TryParse(getBillableComponentValue(item.pricingInformation.billableComponents, "P_DELSELL"), out deliveryFee) ? deliveryFee : 0;
+                                companyCost = shippingFee + deliveryFee;
+
+                                if (searchOptions.redemptionDetails.redemptionInformation != null && searchOptions.redemptionDetails.redemptionInformation.redeemParms != null && searchOptions.redemptionDetails.redemptionInformation.redeemParms.Count > 0)
+                                {
+                                    conversionRate = decimal.TryParse(getAccountParmValue(searchOptions.redemptionDetails.redemptionInformation.redeemParms,
+                                        "conversionRate"), out conversionRate) ? conversionRate : 0;
+                                }
+                                lineItem.AwardPointsCost = float.Parse(companyCost.ToString());
+                                lineItem.CompanyCost = float.Parse((companyCost * conversionRate).ToString());
+                            }
+
+                            if (applicationData != null)
+                            {
+                                lineItem.AwardID = applicationData.GetAttributeValueByCd("AwardID");
+                                lineItem.AwardType = applicationData.GetAttributeValueByCd("AwardType");
+                                lineItem.CatalogID = applicationData.GetAttributeValueByCd("CatalogID");
+                            }
+
+                            lineItems.Add(lineItem);
                         }
 
                     }
@@ -1937,8 +1916,6 @@ namespace QUASATOR
 
         private DemographicsSearchResult ProcessDemographicsResponse(QUASATORProviderObjects.ReadRQ.OTA_ReadRQ quasaTorDemographicsRequest)
         {
-            QUASATORProviderObjects.MemberShip memberShip = new QUASATORProviderObjects.MemberShip();
-
             ServiceStatus getDemographicsStatus;
             var cyrabexDemographicsResponse = InvokeCYRABEXForDemographics(quasaTorDemographicsRequest, out getDemographicsStatus);
             DemographicsSearchResult demographicsResponse = new DemographicsSearchResult();
@@ -2016,7 +1993,7 @@ namespace QUASATOR
 
                         if (profile.Customer.PersonName.GivenName != null && profile.Customer.PersonName.Surname != null)
                         {
-                            demographicsResponse.participant.contactInformation.contactInformation.contactName.lastName = profile.Customer.PersonName.Surname.ToString();
+                            demographicsResponse.participant.contactInformation.contactInformation.contactName.lastName = profile.Customer.PersonName.Surname;
                         }
 
                         if (profile.Customer.PersonName.MiddleName != null && profile.Customer.PersonName.MiddleName.Length > 0)
@@ -2207,7 +2184,7 @@ namespace QUASATOR
 
                 if (participantIdentity != null)
                 {
-                    readRequest.Verification.CustLoyalty[0].MembershipID = Convert.ToString(participantIdentity.accountIdentifier);
+                    readRequest.Verification.CustLoyalty[0].MembershipID = participantIdentity.accountIdentifier;
 
                     readRequest.Verification.TPA_Extensions = new QUASATORProviderObjects.ReadRQ.TPA_ExtensionsType();
                     readRequest.Verification.TPA_Extensions.PCRPin = participantIdentity.accountPassword;
@@ -2497,7 +2474,7 @@ namespace QUASATOR
 
                     if (ConfigurationManager.AppSettings["SensitiveInfo"] != null)
                     {
-                        sensitiveInfo = ConfigurationManager.AppSettings["SensitiveInfo"].ToString();
+                        sensitiveInfo = ConfigurationManager.AppSettings["SensitiveInfo"];
                     }
 
 
@@ -2523,10 +2500,10 @@ namespace QUASATOR
 
                                 if (sensitiveInfoAttribsSegments != null && sensitiveInfoAttribsSegments.Length > 3)
                                 {
-                                    nameSpace = sensitiveInfoAttribsSegments[0].ToString();
-                                    xPath = sensitiveInfoAttribsSegments[1].ToString();
-                                    unitDepthStr = sensitiveInfoAttribsSegments[2].ToString();
-                                    token = sensitiveInfoAttribsSegments[3].ToString();
+                                    nameSpace = sensitiveInfoAttribsSegments[0];
+                                    xPath = sensitiveInfoAttribsSegments[1];
+                                    unitDepthStr = sensitiveInfoAttribsSegments[2];
+                                    token = sensitiveInfoAttribsSegments[3];
 
                                     if (int.TryParse(unitDepthStr, out unitDepth))
                                     {

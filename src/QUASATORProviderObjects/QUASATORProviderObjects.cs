@@ -52,9 +52,4 @@ namespace QUASATORProviderObjects
         public string AwardType { get; set; }
         public string CatalogID { get; set; }
     }
-
-    /// <summary>The TPA_Extensions element of a member profile that carries the PointsBalance attribute.</summary>
-    public class MemberShip
-    {
-    }
 }
