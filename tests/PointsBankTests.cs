@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Maritz.MMS.Entities.Billing;
@@ -183,8 +184,18 @@ namespace QUASATOR.Tests
         {
             WithSettings(() => AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, Call((bank, data) => bank.Demographics(data), Member("100200300", "4321")).status),
                 "FullMemberProfileUri=http://localhost:8767/QUASATOR/FullMemberProfile");
-            WithSettings(() => AssertStatus(ErrorFields.TIMEOUT, Call((bank, data) => bank.PointBalance(data), Member("100200300", null)).status),
-                "TimeOut=0");
+            // A provider that takes the connection and never answers, so that the request itself times out.
+            TcpListener silentProvider = TcpListener.Create(8768);
+            silentProvider.Start();
+            try
+            {
+                WithSettings(() => AssertStatus(ErrorFields.TIMEOUT, Call((bank, data) => bank.PointBalance(data), Member("100200300", null)).status),
+                    "BasicMemberProfileUri=http://localhost:8768/QUASATOR/BasicMemberProfile", "TimeOut=1000");
+            }
+            finally
+            {
+                silentProvider.Stop();
+            }
         }
 
         [Fact]
